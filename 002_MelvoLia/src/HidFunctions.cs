@@ -1194,7 +1194,7 @@ namespace MelvoLia
 
                 // The chunk loop copies 64 bytes at a time, so GetSetup's output length must be a
                 // multiple of 64, or the last BlockCopy throws.
-                byte[] setupBytes = SetupInfo.GetSetup(OutputReportByteLength, setupInfo);
+                byte[] setupBytes = SetupInfo.GetSetup((short)OutputReportByteLength, setupInfo);
                 status = true;
 
                 int len = setupBytes.Length;
