@@ -23,15 +23,13 @@ namespace _RRC_Manager
             } else {
                 comPort = ComPort.ComStringToValue(comPortTxt);
                 UInt32[] installed = ComPort.FindInstalled();
-                // The index i ranges over the filtered list returned by FindInstalled, yet it is
-                // reused below as an index for GetVirtual.
                 for (UInt32 i = 0; (comPort != 0) && (i < installed.Length); i++)
                 {
                     if (installed[i] == comPort && comPort != 0)
                     {
                         //port is already in use
                         FTSPRPortInfo pi = new FTSPRPortInfo();
-                        control.GetVirtualInfo(control.GetVirtual(i), ref pi);
+                        control.GetVirtualInfo(installed[i], ref pi);
                         if (pi.Opened)
                         {
                             UInt32 result = 1;
@@ -56,7 +54,7 @@ namespace _RRC_Manager
 
                                 try
                                 {
-                                    control.RemovePort(control.GetVirtual(i));
+                                    control.RemovePort(installed[i]);
                                 }
                                 catch (Exception ex1)
                                 {
