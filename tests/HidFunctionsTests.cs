@@ -10,8 +10,8 @@ using Xunit;
 public class HidFunctionsTests
 {
     /// <summary>
-    /// Attaches a unit to the hidapi stand-in: the sample unit file with the given lines in place
-    /// of its own, in a new file, so that the unit starts afresh. Returns the file.
+    /// Attaches a unit to the hidapi stand-in and finds it: the sample unit file with the given
+    /// lines in place of its own, in a new file, so that the unit starts afresh. Returns the file.
     /// </summary>
     static string Unit(params string[] lines)
     {
@@ -20,6 +20,7 @@ public class HidFunctionsTests
         string[] sample = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "unit.txt"));
         File.WriteAllLines(file, sample.Where(l => !keys.Contains(l.Split('=')[0])).Concat(lines));
         Environment.SetEnvironmentVariable("HIDAPI_STUB_FILE", file);
+        Found();
         return file;
     }
 
@@ -91,7 +92,6 @@ public class HidFunctionsTests
     public void GetSWversionAndHWversionOrNetinfo()
     {
         Unit();
-        Found();
         string text = "";
         string text2 = "";
         byte[] version = null;
@@ -114,7 +114,6 @@ public class HidFunctionsTests
     public void SetSetupInfoWritesTheSetupWithItsCrcAndDefaultsBringItBack()
     {
         Unit();
-        Found();
         string msg = "";
         SetupInfo setup = HIDfunctions.getSetupInfo(ref msg);
         setup.setupData[100] = 0x5A;
@@ -140,7 +139,6 @@ public class HidFunctionsTests
     public void ProgramFirmwareSendsAFile()
     {
         Unit();
-        Found();
         string file = Path.GetTempFileName();
         File.WriteAllBytes(file, new byte[300]);
         BackgroundWorker worker = null;
@@ -156,7 +154,6 @@ public class HidFunctionsTests
     public void TerminalKeySentComesBack()
     {
         Unit();
-        Found();
         string msg = "";
         Assert.True(HIDfunctions.handleTerminalMode(true, ref msg));
         Assert.True(HIDfunctions.sendTerminalKey('k', ref msg));
@@ -167,7 +164,6 @@ public class HidFunctionsTests
     public void ScanWiFIReadsEachEntryThenRefusesAnIndexPastTheList()
     {
         Unit();
-        Found();
         string msg = "", ssid = "", security = "", rssi = "";
         int ch = 0;
         Assert.Equal(1, HIDfunctions.scanWiFI(0, ref msg, ref ssid, ref security, ref rssi, ref ch));
@@ -210,7 +206,6 @@ public class HidFunctionsTests
     public void AntennaSwitchInfoAndPresetOnlyOnAUnitWithASwitch()
     {
         Unit("antenna=01 02 03");
-        Found();
         string msg = "";
         SetupInfo info = HIDfunctions.getAntennaSwitchInfo(ref msg, 20);
         Assert.Equal(3, info.setupDataLen);

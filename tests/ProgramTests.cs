@@ -67,13 +67,6 @@ public class ProgramTests
         return captions;
     }
 
-    static FTSPRPortInfo Info(uint port)
-    {
-        FTSPRPortInfo info = new FTSPRPortInfo();
-        new FTSPRControl().GetVirtualInfo(port, ref info);
-        return info;
-    }
-
     [Fact]
     public void StartListsTheFabulaTechPortsThenInstalledAndFreeNumbers()
     {
@@ -90,8 +83,8 @@ public class ProgramTests
     {
         RRCManagerTests.Driver("driver 1", "physical 1");
         Assert.Equal("4", Start("COM4", "127.0.0.1", "6000").Trim());
-        Assert.Equal("127.0.0.1", Info(4).Port.RemoteAddress);
-        Assert.Equal(6000, Info(4).Port.TcpPort);
+        Assert.Equal("127.0.0.1", RRCManagerTests.Info(4).Port.RemoteAddress);
+        Assert.Equal(6000, RRCManagerTests.Info(4).Port.TcpPort);
     }
 
     [Fact]
@@ -117,8 +110,8 @@ public class ProgramTests
     {
         RRCManagerTests.Driver("driver 0", "virtual 4 0 0", "virtual 5 1 0 RemoteAddress=10.0.0.1;TcpPort=1");
         Assert.Equal(5u, ComPool.RequestOrUpdate("COM5", "127.0.0.1", 7000));
-        Assert.Equal("127.0.0.1", Info(5).Port.RemoteAddress);
-        Assert.Equal(7000, Info(5).Port.TcpPort);
+        Assert.Equal("127.0.0.1", RRCManagerTests.Info(5).Port.RemoteAddress);
+        Assert.Equal(7000, RRCManagerTests.Info(5).Port.TcpPort);
         Assert.True(new FTSPRControl().IsEnabled());
 
         Assert.Equal(0u, ComPool.RequestOrUpdate("", "127.0.0.1", 7000));
@@ -131,7 +124,7 @@ public class ProgramTests
         uint result = 1;
         Assert.Equal(new[] { "Warning" }, Boxes(() => result = ComPool.RequestOrUpdate("COM5", "127.0.0.1", 7000)));
         Assert.Equal(0u, result);
-        Assert.True(Info(5).Opened);
+        Assert.True(RRCManagerTests.Info(5).Opened);
     }
 
     [Fact]

@@ -22,6 +22,13 @@ public class RRCManagerTests
         Environment.SetEnvironmentVariable("FTSPR_STUB_FILE", file);
     }
 
+    public static FTSPRPortInfo Info(uint port)
+    {
+        FTSPRPortInfo info = new FTSPRPortInfo();
+        new FTSPRControl().GetVirtualInfo(port, ref info);
+        return info;
+    }
+
     public static T Field<T>(object form, string name)
     {
         return (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
@@ -71,8 +78,7 @@ public class RRCManagerTests
         FTSPRControl control = new FTSPRControl();
         FabulaInit.CreateOrUpdatePort(control, 0, 8, 5000, "127.0.0.1");
 
-        FTSPRPortInfo info = new FTSPRPortInfo();
-        control.GetVirtualInfo(8, ref info);
+        FTSPRPortInfo info = Info(8);
         Assert.Equal("127.0.0.1", info.Port.RemoteAddress);
         Assert.Equal(5000, info.Port.TcpPort);
         Assert.Equal(3000u, info.Port.KeepAliveInterval);

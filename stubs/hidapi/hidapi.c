@@ -101,6 +101,11 @@ static int matches(unsigned short vid, unsigned short pid)
     return attached() && (vid == 0 || vid == VID) && (pid == 0 || pid == u.pid);
 }
 
+static int le32(const unsigned char *p)
+{
+    return p[0] | p[1] << 8 | p[2] << 16 | p[3] << 24;
+}
+
 static void put(const unsigned char *r)
 {
     if (qn < 32)
@@ -182,7 +187,7 @@ static void chunk(const unsigned char *r)
     if (xn < xtotal)
         return;
     xtotal = 0;
-    int len = xfer[4] | xfer[5] << 8 | xfer[6] << 16 | xfer[7] << 24;
+    int len = le32(xfer + 4);
     if (xcmd == 4 && len != u.f[SETUP].n)
         reply(NACK, NULL);
     else
@@ -220,7 +225,7 @@ int hid_write(void *dev, const unsigned char *data, int length)
     {
         xcmd = r[2];
         xn = 0;
-        xtotal = ((r[4] | r[5] << 8 | r[6] << 16 | r[7] << 24) + 8 + 63) / 64 * 64;
+        xtotal = (le32(r + 4) + 8 + 63) / 64 * 64;
     }
     if (xtotal)
         chunk(r);
