@@ -85,6 +85,9 @@ public class ProgramTests
         Assert.Equal("4", Start("COM4", "127.0.0.1", "6000").Trim());
         Assert.Equal("127.0.0.1", RRCManagerTests.Info(4).Port.RemoteAddress);
         Assert.Equal(6000, RRCManagerTests.Info(4).Port.TcpPort);
+
+        Environment.SetEnvironmentVariable("FTSPR_STUB_FILE", Path.Combine(Path.GetTempFileName(), "ftspr.txt"));
+        Assert.Equal("0", Start("COM4", "127.0.0.1", "6000").Trim());
     }
 
     [Fact]

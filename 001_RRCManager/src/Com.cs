@@ -28,8 +28,8 @@ namespace _RRC_Manager {
 
                     try
                     {
-                        var searcher = new System.Management.ManagementObjectSearcher("Select * from Win32_PnPEntity");
-                        var ports = searcher.Get();
+                        using var searcher = new System.Management.ManagementObjectSearcher("Select * from Win32_PnPEntity");
+                        using var ports = searcher.Get();
 
                         foreach (System.Management.ManagementObject port in ports)
                         {
@@ -43,7 +43,6 @@ namespace _RRC_Manager {
                                 _ports.Add(com);
                             }
                         }
-                        ports.Dispose();
                     }
                     catch (Exception ex)
                     {

@@ -15,7 +15,7 @@ namespace _RRC_Manager
         {
             Properties.Settings settings = new Properties.Settings();
 
-            FTSPRControl control = new FTSPRControl();
+            using FTSPRControl control = new FTSPRControl();
             UInt32 comPort = 0;
 
             if (comPortTxt.Length == 0) {
@@ -90,7 +90,14 @@ namespace _RRC_Manager
                                 port.TcpPort = (UInt16)tcpPort;
                                 // Passing 0 as physPort makes CreateOrUpdatePort keep comPort as
                                 // the port number.
-                                FabulaInit.CreateOrUpdatePort(control, comPort, 0, (UInt16)tcpPort, remoteAddr);
+                                try
+                                {
+                                    FabulaInit.CreateOrUpdatePort(control, comPort, 0, (UInt16)tcpPort, remoteAddr);
+                                }
+                                catch (FTSPRException)
+                                {
+                                    return 0;
+                                }
                             }
 
                             return comPort;
@@ -152,8 +159,8 @@ namespace _RRC_Manager
                     }
                 }
 
-                // Because comPort is nonzero here, the free number found above is ignored by
-                // CreateOrUpdatePort.
+                // A comPort of 0, from text without a number, takes the free number found above.
+                comPort = comPort == 0 ? port : comPort;
                 FabulaInit.CreateOrUpdatePort(control, comPort, port, (UInt16)tcpPort, remoteAddr);
             }
             catch (FTSPRException err)

@@ -71,7 +71,7 @@ namespace _RRC_Manager {
             List<UInt32> comPorts = new List<uint>();
 
             try {
-                FTSPRControl control = new FTSPRControl();
+                using FTSPRControl control = new FTSPRControl();
                 UInt32 count = control.EnumVirtual();
 
                 // The limit of 3 matches the three port slots in Profile.
@@ -116,7 +116,7 @@ namespace _RRC_Manager {
             {
                 for (port = 1; port < 256; port++)
                 {
-                    FTSPRControl control = new FTSPRControl();
+                    using FTSPRControl control = new FTSPRControl();
                     UInt32 phys = control.EnumPhysical();
                     bool found = false;
                     for (UInt32 i = 0; i < phys; i++)

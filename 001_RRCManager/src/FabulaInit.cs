@@ -9,8 +9,7 @@ namespace _RRC_Manager
 
         /// <summary>
         /// A comPort of 0 means physPort is used as the port number. The port is set to UDP with
-        /// fixed reconnect and keep-alive settings of 3000. Errors are logged and not rethrown, so
-        /// callers cannot detect a failure.
+        /// fixed reconnect and keep-alive settings of 3000. Errors are logged and rethrown.
         /// </summary>
         public static void CreateOrUpdatePort(FTSPRControl control, UInt32 comPort, UInt32 physPort, UInt16 tcpPort, string remoteAddr)
         {
@@ -57,6 +56,7 @@ namespace _RRC_Manager
             catch (FTSPRException err)
             {
                 MbLogger.Send("Could not create/update COM" + Convert.ToString(port.PortNo) + ": " + err.ErrorMessage, true);
+                throw;
             }
         }
 

@@ -16,7 +16,7 @@ namespace _RRC_Manager
         {
             try
             {
-                FTSPRControl spr = new FTSPRControl();
+                using FTSPRControl spr = new FTSPRControl();
 
                 UInt32 num = spr.EnumVirtual();
                 for (UInt32 i = 0; i < num; i++)

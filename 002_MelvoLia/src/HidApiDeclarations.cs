@@ -111,8 +111,8 @@ namespace MelvoLia
         public static extern void hid_kick_libusb_events();
 
         /// <summary>
-        /// The buffer must hold at least maxLen characters; the native side writes wide characters
-        /// into it.
+        /// maxLen counts wide characters. Marshalled as ANSI, each char of the buffer takes one byte
+        /// of them, so the buffer must hold 2 * maxLen chars.
         /// </summary>
         [DllImport("hidapi", EntryPoint = "hid_get_serial_number_string")]
         public static extern int hid_get_serial_number_string(IntPtr device, [Out] char[] str, int maxLen);

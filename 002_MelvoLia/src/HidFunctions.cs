@@ -581,8 +581,7 @@ namespace MelvoLia
                 {
                     if (inData[0] != USB_ACK)
                     {
-                        // Reports byte 1, not the status byte 0.
-                        msg = "Invalid ACK: " + inData[1];
+                        msg = "Invalid ACK: " + inData[0];
                         return false;
                     }
 
@@ -767,7 +766,7 @@ namespace MelvoLia
                 
                 if (inData1[0] != USB_ACK)
                 {
-                    inData = "Invalid ACK: " + inData1[1];
+                    inData = "Invalid ACK: " + inData1[0];
                     return false;
                 }
 
@@ -1042,7 +1041,7 @@ namespace MelvoLia
                 
                 if (inData1[0] != USB_ACK)
                 {
-                    inData = "Invalid ACK: " + inData1[1];
+                    inData = "Invalid ACK: " + inData1[0];
                     return false;
                 }
                 
@@ -1245,7 +1244,7 @@ namespace MelvoLia
 
                 if (inData[0] != USB_ACK)
                 {
-                    msg = "Invalid ACK: " + inData[1];
+                    msg = "Invalid ACK: " + inData[0];
                     return false;
                 }
 
@@ -1398,7 +1397,7 @@ namespace MelvoLia
 
                     if (inData[0] != USB_ACK)
                     {
-                        msg = "Invalid ACK: " + inData[1];
+                        msg = "Invalid ACK: " + inData[0];
                         return false;
                     }
 
@@ -1706,7 +1705,7 @@ namespace MelvoLia
                 {
                     if (inData[0] != USB_ACK)
                     {
-                        msg = "Invalid ACK: " + inData[1];
+                        msg = "Invalid ACK: " + inData[0];
                         return false;
                     }
 
@@ -1770,7 +1769,7 @@ namespace MelvoLia
 
                 char[] serialS = new char[130];
 
-                int errorCode = HidApiDeclarations.hid_get_serial_number_string(device, serialS, serialS.Length);
+                int errorCode = HidApiDeclarations.hid_get_serial_number_string(device, serialS, serialS.Length / 2);
 
                 if (errorCode != 0)
                 {

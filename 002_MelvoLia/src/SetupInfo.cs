@@ -57,7 +57,7 @@ namespace MelvoLia
         {
             try
             {
-                FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
+                using FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new
                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                 // The binder has to be set before Deserialize, since type resolution happens while

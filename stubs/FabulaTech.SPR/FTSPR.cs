@@ -5,7 +5,8 @@
 //   physical 3                   a physical port's number
 //   virtual 7 1 0 TcpPort=5000;  a virtual port: number, enabled flag, id of the process that has
 //                                it open (0: none), then its settings
-// NumberOfPorts is the licence's port count: 0, as an unlicensed driver answers.
+// NumberOfPorts is the licence's port count: 0, as an unlicensed driver answers. A change that the
+// file cannot take is refused with an FTSPRException, as the driver refuses one.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -101,7 +102,14 @@ namespace FabulaTech.SPR
 
         private static void Write(List<string[]> table)
         {
-            File.WriteAllLines(FileName(), table.Select(f => string.Join(" ", f)));
+            try
+            {
+                File.WriteAllLines(FileName(), table.Select(f => string.Join(" ", f)));
+            }
+            catch (SystemException err) when (err is IOException || err is UnauthorizedAccessException)
+            {
+                throw new FTSPRException(err.Message);
+            }
         }
 
         private static List<UInt32> Numbers(string kind)

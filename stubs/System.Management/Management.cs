@@ -35,9 +35,13 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(string queryString)
+        {
+        }
+
+        public void Dispose()
         {
         }
 

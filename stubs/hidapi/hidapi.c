@@ -242,12 +242,12 @@ int hid_read_timeout(void *dev, unsigned char *data, int length, int millisecond
     return length < 64 ? length : 64;
 }
 
+/* maxlen counts wide characters of two bytes; like wcsncpy, zeros fill the rest of them. */
 int hid_get_serial_number_string(void *dev, unsigned char *str, int maxlen)
 {
     int i;
-    for (i = 0; i < u.f[SERIAL].n && 2 * i + 3 < maxlen; i++)
-        str[2 * i] = u.f[SERIAL].b[i], str[2 * i + 1] = 0;
-    str[2 * i] = str[2 * i + 1] = 0;
+    for (i = 0; i < maxlen; i++)
+        str[2 * i] = i < u.f[SERIAL].n && i + 1 < maxlen ? u.f[SERIAL].b[i] : 0, str[2 * i + 1] = 0;
     return 0;
 }
 
