@@ -86,8 +86,6 @@ namespace MelvoLia
 
         private static bool lookForHids()
         {
-            bool found = false;
-
             // Is one of the supported devices attached to the USB?
             IntPtr enumPtr = HidApiDeclarations.hid_enumerate(MyVendorID, MyProductID_RRC);
 
@@ -317,7 +315,7 @@ namespace MelvoLia
                 byte[] inData;
                 byte[] outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
+                outData[0] = 0;
                 outData[1] = 85;
                 outData[2] = 170;
                 outData[3] = 9;
@@ -397,7 +395,7 @@ namespace MelvoLia
 
                 outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
+                outData[0] = 0;
                 outData[1] = 85;
                 outData[2] = 170;
                 outData[3] = 8;
@@ -463,7 +461,7 @@ namespace MelvoLia
 
                 byte[] outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
+                outData[0] = 0;
                 outData[1] = 85;
                 outData[2] = 170;
                 outData[3] = 03;
@@ -515,7 +513,7 @@ namespace MelvoLia
 
                     setupInfo.setupData.AddRange(inData);
 
-                    len -= 64;
+                    len -= InputReportByteLength;
 
                     if (len <= 0)
                     {
@@ -557,14 +555,14 @@ namespace MelvoLia
 
                 outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
+                outData[0] = 0;
                 outData[1] = 85;
                 outData[2] = 170;
                 outData[3] = 7;
                 outData[4] = 248;
 
                 // Byte 9 is 1 to enable and 2 to disable. Zero is never sent.
-                if (enable == true) outData[9] = (byte)1; else outData[9] = (byte)2;
+                if (enable == true) outData[9] = 1; else outData[9] = 2;
 
                 int transferred = HidApiDeclarations.hid_write(device, ref outData[0], OutputReportByteLength);
 
@@ -625,7 +623,7 @@ namespace MelvoLia
 
                 outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
+                outData[0] = 0;
                 outData[1] = 85;
                 outData[2] = 170;
                 outData[3] = cmd;
@@ -677,7 +675,7 @@ namespace MelvoLia
                         if (HidApiDeclarations.hid_read_timeout(device, ref inData[0], InputReportByteLength, timerPeriod) == InputReportByteLength)
                         {
                             setupInfo.setupData.AddRange(inData);
-                            len -= 64;
+                            len -= InputReportByteLength;
                         }
                         else
                         {
@@ -734,7 +732,7 @@ namespace MelvoLia
                 // Therfore we need to send 65 bytes into a 64 byte Report.
                 byte[] outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
+                outData[0] = 0;
 
                 if (netInfo == false)
                 {
@@ -809,12 +807,12 @@ namespace MelvoLia
 
                     inData += Encoding.ASCII.GetString(inData1);
 
-                    len -= 64;        
+                    len -= InputReportByteLength;        
                 }
 
                 // Returns true only if every announced report arrived. A length of 0 returns true
                 // with inData unchanged.
-                return (len <= 0) ? true : false;
+                return len <= 0;
             }
             catch (System.Exception e)
             {
@@ -838,7 +836,6 @@ namespace MelvoLia
         {
             IntPtr device = IntPtr.Zero;
             byte[] inData, outData;
-            bool status = false;
 
             try
             {
@@ -859,7 +856,7 @@ namespace MelvoLia
 
                 outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
+                outData[0] = 0;
                 outData[1] = 85;
                 outData[2] = 170;
                 outData[3] = 13;
@@ -908,16 +905,15 @@ namespace MelvoLia
                 int len = inData[1] + (inData[2] << 8);
                 int org = len;
 
-                SetupInfo setupInfo = new SetupInfo();
-                List<byte> setupData = new List<byte>(len);
-                bool bStatus = status = true;
+                List<byte> entryData = new List<byte>(len);
+                bool bStatus = true;
 
                 while (bStatus && len > 0)
                 {
                     if (HidApiDeclarations.hid_read_timeout(device, ref inData[0], InputReportByteLength, timerPeriod) == InputReportByteLength)
                     {
-                        setupData.AddRange(inData);
-                        len -= 64;
+                        entryData.AddRange(inData);
+                        len -= InputReportByteLength;
                     }
                     else
                     {
@@ -925,10 +921,10 @@ namespace MelvoLia
                     }
                 }
 
-                if (bStatus && setupData.Count >= 2)
+                if (bStatus && entryData.Count >= 2)
                 {
                     // The padding in the last report becomes NUL characters in the final field.
-                    string strTmp = Encoding.ASCII.GetString(setupData.ToArray());
+                    string strTmp = Encoding.ASCII.GetString(entryData.ToArray());
 
                     string[] network;
 
@@ -997,7 +993,7 @@ namespace MelvoLia
                 // Therfore we need to send 65 bytes into a 64 byte Report.
                 byte[] outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
+                outData[0] = 0;
                 outData[1] = 85;     // Command byte1
                 outData[2] = 170;    // Command byte2
                 outData[3] = 0x2;    // Command code HW
@@ -1115,7 +1111,7 @@ namespace MelvoLia
 
                 outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
+                outData[0] = 0;
                 outData[1] = 85;     // Command byte1
                 outData[2] = 170;    // Command byte2
                 outData[3] = 13;     // Command code
@@ -1189,7 +1185,7 @@ namespace MelvoLia
                 SetupInfo.SetUInt16(ref setupInfo, setupInfo.setupDataLen - 2, crc.ToString());
                 
                 outData = new byte[OutputReportByteLength];
-                outData[0] = (byte)0;
+                outData[0] = 0;
 
                 // The chunk loop copies 64 bytes at a time, so GetSetup's output length must be a
                 // multiple of 64, or the last BlockCopy throws.
@@ -1197,7 +1193,7 @@ namespace MelvoLia
                 status = true;
 
                 int len = setupBytes.Length;
-                int idx = 0, total = 0;
+                int idx = 0;
 
                 if (backgroundWorker != null) backgroundWorker.ReportProgress(0);
 
@@ -1214,9 +1210,8 @@ namespace MelvoLia
                     }
 
                     len -= 64;
-                    total += 64;
 
-                    if (backgroundWorker != null) backgroundWorker.ReportProgress((int)(idx * 100 / setupBytes.Length));
+                    if (backgroundWorker != null) backgroundWorker.ReportProgress(idx * 100 / setupBytes.Length);
 
                     Thread.Sleep(0);
                 }
@@ -1252,7 +1247,7 @@ namespace MelvoLia
                 // 64-byte buffer is decoded, including trailing NULs.
                 Buffer.BlockCopy(inData, 1, inData, 0, inData.Length - 1);
 
-                if (inData[0] != (byte)0)
+                if (inData[0] != 0)
                 {
                     msg = Encoding.ASCII.GetString(inData);
                 }
@@ -1301,10 +1296,10 @@ namespace MelvoLia
                 msg = "Program update failed!";
 
                 outData = new byte[OutputReportByteLength];
-                outData[0] = (byte)0;
+                outData[0] = 0;
 
-                bool rawFW = false;
-                byte[] firmwareBytes = SetupInfo.GetFirmware((short)OutputReportByteLength, rawFirmWare, ref rawFW, ref msg);
+                bool bootLoader = false;
+                byte[] firmwareBytes = SetupInfo.GetFirmware((short)OutputReportByteLength, rawFirmWare, ref bootLoader, ref msg);
 
                 if (firmwareBytes == null)
                 {
@@ -1314,7 +1309,7 @@ namespace MelvoLia
                 status = true;
 
                 int len = firmwareBytes.Length;
-                int idx = 0, total = 0;
+                int idx = 0;
                 int intRetVal = -100;
 
                 if (backgroundWorker != null)
@@ -1349,11 +1344,10 @@ namespace MelvoLia
                     }
 
                     len -= 64;
-                    total += 64;
 
                     // idx can go past the length on the last chunk only if the image is not a
                     // multiple of 64. In that case BlockCopy has already thrown.
-                    progress = (int)(idx * 100 / firmwareBytes.Length);
+                    progress = idx * 100 / firmwareBytes.Length;
 
                     if (progressPrev != progress)
                     {
@@ -1380,7 +1374,7 @@ namespace MelvoLia
                         callBack("Waiting for acknowledge up to 16 seconds...");
                     }
 
-                    inData = new byte[64];
+                    inData = new byte[InputReportByteLength];
 
                     if (HidApiDeclarations.hid_read_timeout(device, ref inData[0], InputReportByteLength, 16000) != InputReportByteLength)
                     {
@@ -1403,7 +1397,7 @@ namespace MelvoLia
 
                     Buffer.BlockCopy(inData, 1, inData, 0, inData.Length - 1);
 
-                    if (inData[0] != (byte)0)
+                    if (inData[0] != 0)
                     {
                         msg = Encoding.ASCII.GetString(inData);
                     }
@@ -1503,19 +1497,19 @@ namespace MelvoLia
 
                 byte[] outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
-                outData[1] = (byte)85;
-                outData[2] = (byte)170;
+                outData[0] = 0;
+                outData[1] = 85;
+                outData[2] = 170;
 
                 if (unitName == "RRC")
                 {
-                    outData[3] = (byte)11;
-                    outData[4] = (byte)244;
+                    outData[3] = 11;
+                    outData[4] = 244;
                 }
                 else
                 {
-                    outData[3] = (byte)14;
-                    outData[4] = (byte)241;
+                    outData[3] = 14;
+                    outData[4] = 241;
                 }
 
                 int transferred = HidApiDeclarations.hid_write(device, ref outData[0], OutputReportByteLength);
@@ -1558,7 +1552,7 @@ namespace MelvoLia
 
                     setupInfo.setupData.AddRange(inData);
 
-                    len -= 64;
+                    len -= InputReportByteLength;
 
                     if (len <= 0)
                     {
@@ -1603,7 +1597,7 @@ namespace MelvoLia
 
                 outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
+                outData[0] = 0;
                 outData[1] = 85;
                 outData[2] = 170;
                 outData[3] = 10;
@@ -1673,7 +1667,7 @@ namespace MelvoLia
 
                 outData = new byte[OutputReportByteLength];
 
-                outData[0] = (byte)0;
+                outData[0] = 0;
                 outData[1] = 85;
                 outData[2] = 170;
 
@@ -1814,16 +1808,16 @@ namespace MelvoLia
 
                 i = 0;
 
-                byte[] shortVersion = new byte[4];
+                byte[] setupSerial = new byte[4];
                 
                 // setupData[4..7] is read as a little-endian uint. For example, bytes
                 // 0x4E,0x61,0xBC,0x00 become 0x00BC614E, which is 12345678.
                 for (int b = 4;b < 8;b++)
                 {
-                    shortVersion[i++] = setupInfo.setupData[b];
+                    setupSerial[i++] = setupInfo.setupData[b];
                 }
 
-                uint shortVersion32 = (uint)((shortVersion[3] << 24) | (shortVersion[2] << 16) | (shortVersion[1] << 8) | shortVersion[0]);
+                uint setupSerial32 = (uint)((setupSerial[3] << 24) | (setupSerial[2] << 16) | (setupSerial[1] << 8) | setupSerial[0]);
 
                 if ((serialS3[0] == '1' && serialS3[1] == '2' && serialS3[2] == '5' && serialS3[3] == '8') ||
                     (serialS3[0] == '1' && serialS3[1] == '2' && serialS3[2] == '1' && serialS3[3] == '6'))
@@ -1833,7 +1827,7 @@ namespace MelvoLia
                     char[] snS = new char[10];
 
                     // Skips the four prefix characters and any leading '0's, so "12580012345678"
-                    // yields "12345678". This matches the decimal ToString form of shortVersion32,
+                    // yields "12345678". This matches the decimal ToString form of setupSerial32,
                     // which never has leading zeros. snS holds 10 chars, so a serial with more
                     // than 10 digits after the prefix throws IndexOutOfRange.
                     for (int s = 4; s < idx; s++)
@@ -1856,28 +1850,27 @@ namespace MelvoLia
 
                     string sn2 = "";
 
-                    string shortVersion32S = shortVersion32.ToString();
+                    string setupSerial32S = setupSerial32.ToString();
 
                     for (int s = 0; s < i; s++)
                     {
-                        string bcd = sn[s].ToString();
-                        sn2 = sn2 + bcd;
+                        sn2 = sn2 + sn[s];
                     }
 
                     // Here a match on 12345678 still returns false, even though the two values are
                     // equal.
-                    if (shortVersion32S.Equals("12345678") && sn2.Equals("12345678") == true)
+                    if (setupSerial32S.Equals("12345678") && sn2.Equals("12345678") == true)
                     {
-                        msg = msg + ">>> " + shortVersion32S + " == " + sn2 + " <<<";
+                        msg = msg + ">>> " + setupSerial32S + " == " + sn2 + " <<<";
                         return false;
                     }
-                    else if (shortVersion32S.Equals(sn2) == false)
+                    else if (setupSerial32S.Equals(sn2) == false)
                     {
-                        msg = msg + shortVersion32S + " != " + sn2;
+                        msg = msg + setupSerial32S + " != " + sn2;
                         return false;
                     }
 
-                    msg = msg + shortVersion32S + " == " + sn2;
+                    msg = msg + setupSerial32S + " == " + sn2;
                     return true;
                 }
 

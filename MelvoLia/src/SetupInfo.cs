@@ -176,7 +176,7 @@ namespace MelvoLia
                 Buffer.BlockCopy(dataLen, 0, output, 4, dataLen.Length);
 
                 //copy data
-                Buffer.BlockCopy(setupInfo.setupData.ToArray(), 0, output, 8, (int)(setupInfo.setupDataLen));
+                Buffer.BlockCopy(setupInfo.setupData.ToArray(), 0, output, 8, setupInfo.setupDataLen);
                 return output;
             }
             catch (Exception ex)
