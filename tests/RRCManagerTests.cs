@@ -15,7 +15,7 @@ public class RRCManagerTests
     /// <summary>
     /// Gives the driver stand-in a new table with these lines.
     /// </summary>
-    public static void Driver(params string[] lines)
+    internal static void Driver(params string[] lines)
     {
         string file = Path.GetTempFileName();
         File.WriteAllLines(file, lines);

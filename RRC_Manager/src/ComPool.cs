@@ -13,8 +13,6 @@ namespace _RRC_Manager
         /// </summary>
         public static UInt32 RequestOrUpdate(string comPortTxt, string remoteAddr, UInt32 tcpPort, bool silent = false)
         {
-            Properties.Settings settings = new Properties.Settings();
-
             using FTSPRControl control = new FTSPRControl();
             UInt32 comPort = 0;
 
@@ -142,9 +140,9 @@ namespace _RRC_Manager
                     }
                     if (found == false)
                     {
-                        UInt32 phys2 = control.EnumVirtual();
+                        UInt32 virt = control.EnumVirtual();
                         found = false;
-                        for (UInt32 i = 0; (found == false) && (i < phys2); )
+                        for (UInt32 i = 0; (found == false) && (i < virt); )
                         {
                             if (control.GetVirtual(i) == port)
                             {

@@ -75,7 +75,7 @@ namespace _RRC_Manager {
                 UInt32 count = control.EnumVirtual();
 
                 // The limit of 3 matches the three port slots in Profile.
-                for (UInt32 dev = 0; (dev < count) && (dev < 3); dev++)
+                for (UInt32 dev = 0; (dev < count) && (dev < _numPorts); dev++)
                 {
                     FTSPRPortInfo pi = new FTSPRPortInfo();
                     UInt32 port = control.GetVirtual(dev);

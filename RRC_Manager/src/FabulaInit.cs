@@ -55,7 +55,7 @@ namespace _RRC_Manager
             }
             catch (FTSPRException err)
             {
-                MbLogger.Send("Could not create/update COM" + Convert.ToString(port.PortNo) + ": " + err.ErrorMessage, true);
+                MbLogger.Send("Could not create/update COM" + port.PortNo + ": " + err.ErrorMessage, true);
                 throw;
             }
         }

@@ -110,8 +110,7 @@ namespace _RRC_Manager {
         private void buttonSave_Click(object sender, EventArgs e)
         {
             byte[] start = new Byte[] { RemoteConfigSettings.MAGIC_NR_1, RemoteConfigSettings.MAGIC_NR_2, RemoteConfigSettings.MAGIC_NR_3, RemoteConfigSettings.MAGIC_NR_4 };
-            string s = "";
-            s = "|" + RemoteConfigSettings.DISCOVERY_KEY_CMD + "=Config";
+            string s = "|" + RemoteConfigSettings.DISCOVERY_KEY_CMD + "=Config";
             s = s + "|" + RemoteConfigSettings.DISCOVERY_KEY_DEVICE + "=" + dev + "|" + RemoteConfigSettings.DISCOVERY_KEY_SERIAL + "=" + snr + "|";
             if (!ipAddressControl_IP.AnyBlank)
             {
